@@ -491,4 +491,203 @@ namespace Ixvelia.Tasks
             // Do nothing...
         }
     }
+
+    public class TaskScheduler
+    {
+        public static class Utils
+        {
+            public static ArgumentNullException GetPropertyNullException(string propertyName)
+            {
+                return new ArgumentNullException(propertyName, "The " + propertyName + " property cannot be null.");
+            }
+
+            public static InvalidOperationException GetPropertyNotInitializedException(string propertyName)
+            {
+                return new InvalidOperationException("The " + propertyName + " property is not initialized.");
+            }
+
+            public static ArgumentOutOfRangeException GetPropertyValueOutOfRangeException(string propertyName, object value, string condition)
+            {
+                return new ArgumentOutOfRangeException(propertyName, value, "The " + propertyName + " property must be " + condition + ".");
+            }
+
+            public static string TimeSpanToString(TimeSpan timeSpan)
+            {
+                return timeSpan.ToString();
+            }
+        }
+
+        private List<Task.Controller> controllers = new List<Task.Controller>();
+        private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+        private Task.Controller scheduledController;
+        private bool started;
+
+        public Form Form { get; private set; }
+        public bool FormIsClosed { get; private set; }
+        public DateTime ScheduledOn { get; private set; }
+
+        public Task CurrentScheduledTask
+        {
+            get { return scheduledController == null ? null : scheduledController.Task; }
+        }
+
+        public event TaskStartingEventHandler TaskStarting;
+        protected void OnTaskStarting(TaskStartingEventArgs e)
+        {
+            if (TaskStarting != null) { TaskStarting(this, e); }
+        }
+        public event TaskEventHandler TaskStarted;
+        protected void OnTaskStarted(TaskEventArgs e)
+        {
+            if (TaskStarted != null) { TaskStarted(this, e); }
+        }
+        public event TaskFinishedEventHandler TaskFinished;
+        protected void OnTaskFinished(TaskFinishedEventArgs e)
+        {
+            if (TaskFinished != null) { TaskFinished(this, e); }
+        }
+        public event LogEventHandler Log;
+        protected void OnLog(LogLevel logLevel, string message, Exception exception)
+        {
+            if (Log != null) { Log(this, new LogEventArgs(message, logLevel, exception)); }
+        }
+
+        public TaskScheduler(Form form)
+        {
+            if (form == null) { throw new ArgumentNullException("form"); }
+            Form = form;
+            ScheduledOn = DateTime.MinValue;
+            Form.FormClosed += Form_FormClosed;
+            timer.Tick += Timer_Tick;
+        }
+
+        public void Invoke(Action action, bool notBlocking)
+        {
+            if (action == null) { throw new ArgumentNullException("action"); }
+            if (FormIsClosed || !Form.InvokeRequired) { action(); }
+            else if (notBlocking) { Form.BeginInvoke(action); }
+            else { Form.Invoke(action); }
+        }
+
+        public void Add(Task task)
+        {
+            Task.Controller controller = new Task.Controller(this, task);
+            controller.TaskStarted += Controller_TaskStarted;
+            controller.TaskFinished += Controller_TaskFinished;
+            controller.Log += Controller_Log;
+            task.PropertyChanged += Task_PropertyChanged;
+            controllers.Add(controller);
+            if (started)
+            {
+                controller.VirtualScheduleAuto(DateTime.Now);
+                ScheduleNext();
+            }
+        }
+
+        public void Start()
+        {
+            started = true;
+            DateTime now = DateTime.Now;
+            foreach (Task.Controller controller in controllers)
+            {
+                controller.Reset();
+                controller.VirtualScheduleAuto(now);
+            }
+            ScheduleNext();
+        }
+
+        public void Stop()
+        {
+            started = false;
+            ScheduleNext();
+        }
+
+        private void ScheduleNext()
+        {
+            timer.Stop();
+            scheduledController = null;
+            ScheduledOn = DateTime.MinValue;
+            if (!started) { return; }
+
+            foreach (Task.Controller controller in controllers)
+            {
+                if (!controller.Task.Enabled || !controller.VirtualScheduled) { continue; }
+                DateTime scheduledOn = controller.VirtualScheduledOn;
+                if (controller.Task.IsRunning && controller.OverlapEnd > scheduledOn) { scheduledOn = controller.OverlapEnd; }
+                if (scheduledController == null || scheduledOn < ScheduledOn)
+                {
+                    scheduledController = controller;
+                    ScheduledOn = scheduledOn;
+                }
+            }
+            if (scheduledController == null) { return; }
+
+            double milliseconds = (ScheduledOn - DateTime.Now).TotalMilliseconds;
+            timer.Interval = (int)Math.Max(1, Math.Min(int.MaxValue, milliseconds));
+            timer.Start();
+        }
+
+        private void Timer_Tick(object sender, EventArgs e)
+        {
+            timer.Stop();
+            DateTime now = DateTime.Now;
+            if (now < ScheduledOn)
+            {
+                ScheduleNext();
+                return;
+            }
+
+            Task.Controller controller = scheduledController;
+            Task task = controller.Task;
+            TaskStartingEventArgs startingEventArgs = new TaskStartingEventArgs(task);
+            OnTaskStarting(startingEventArgs);
+            if (startingEventArgs.Cancel)
+            {
+                controller.ExecutionCancelled();
+                controller.VirtualSchedule(now, task.Interval);
+            }
+            else if (startingEventArgs.PostponeDuration > TimeSpan.Zero)
+            {
+                controller.ExecutionPostponed();
+                OnLog(LogLevel.Info, "task " + task.Name + " postponed for " + Utils.TimeSpanToString(startingEventArgs.PostponeDuration) + ": " + startingEventArgs.PostponeReason, null);
+                controller.VirtualSchedule(now, startingEventArgs.PostponeDuration);
+            }
+            else
+            {
+                controller.VirtualSchedule(now, task.Interval);
+                Thread thread = new Thread(controller.Run);
+                thread.IsBackground = true;
+                thread.Start();
+            }
+            ScheduleNext();
+        }
+
+        private void Controller_TaskStarted(object sender, TaskEventArgs e)
+        {
+            ScheduleNext();
+            OnTaskStarted(e);
+        }
+
+        private void Controller_TaskFinished(object sender, TaskFinishedEventArgs e)
+        {
+            ScheduleNext();
+            OnTaskFinished(e);
+        }
+
+        private void Controller_Log(object sender, LogEventArgs e)
+        {
+            OnLog(e.LogLevel, e.Message, e.Exception);
+        }
+
+        private void Task_PropertyChanged(object sender, TaskPropertyChangedEventArgs e)
+        {
+            if (e.ShouldReschedule) { Invoke(new Action(ScheduleNext), false); }
+        }
+
+        private void Form_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            FormIsClosed = true;
+            Stop();
+        }
+    }
 }
