@@ -556,7 +556,6 @@ namespace Ixvelia.Tasks
         {
             if (form == null) { throw new ArgumentNullException("form"); }
             Form = form;
-            ScheduledOn = DateTime.MinValue;
             Form.FormClosed += Form_FormClosed;
             timer.Tick += Timer_Tick;
         }
