@@ -195,71 +195,64 @@ namespace Ixvelia.Tasks
             public void Run()
             {
                 Stopwatch stopwatch = null;
-                TaskCallback callback;
+                Exception exception = null;
+                TaskExecutionContext executionContext = new TaskExecutionContext(this);
+                bool aborted = false;
+                try
                 {
-                    Exception exception = null;
-                    stopwatch = null;
-                    TaskExecutionContext executionContext = new TaskExecutionContext(this);
-                    bool aborted = false;
-                    try
+                    stopwatch = new Stopwatch();
+                    stopwatch.Start();
+                    runningThread = Thread.CurrentThread;
+
+                    TaskScheduler.Invoke(() =>
                     {
-                        stopwatch = new Stopwatch();
-                        stopwatch.Start();
-                        runningThread = Thread.CurrentThread;
-
-                        TaskScheduler.Invoke(new Action(() =>
+                        lock (this)
                         {
-                            lock (this)
-                            {
-                                Task.StartedOn = DateTime.Now;
-                                Task.FinishedOn = DateTime.MinValue;
-                                Task.ExecutionsStartedCount++;
-                            }
-                            if (TaskScheduler.FormIsClosed) { return; }
-                            OnTaskStarted(Task);
-                            Task.OnStarted();
-                        }), false);
-
-                        callback = Task.Callback;
-                        if (callback != null)
-                        {
-                            executionContext = new TaskExecutionContext(this);
-                            callback(executionContext);
+                            Task.StartedOn = DateTime.Now;
+                            Task.FinishedOn = DateTime.MinValue;
+                            Task.ExecutionsStartedCount++;
                         }
-                    }
-                    catch (ThreadAbortException) { aborted = true; }
-                    catch (Exception e) { exception = e; }
-                    finally
+                        if (TaskScheduler.FormIsClosed) { return; }
+                        OnTaskStarted(Task);
+                        Task.OnStarted();
+                    }, false);
+
+                    TaskCallback callback = Task.Callback;
+                    if (callback != null)
                     {
-                        runningThread = null;
+                        callback(executionContext);
+                    }
+                }
+                catch (ThreadAbortException) { aborted = true; }
+                catch (Exception e) { exception = e; }
+                finally
+                {
+                    runningThread = null;
 
-                        TimeSpan duration = TimeSpan.Zero;
-                        if (stopwatch != null)
+                    TimeSpan duration = TimeSpan.Zero;
+                    if (stopwatch != null)
+                    {
+                        stopwatch.Stop();
+                        duration = stopwatch.Elapsed;
+                    }
+
+                    TaskScheduler.Invoke(() =>
+                    {
+                        lock (this)
                         {
-                            stopwatch.Stop();
-                            duration = stopwatch.Elapsed;
+                            Task.FinishedOn = DateTime.Now;
+                            Task.ExecutionsFinishedCount++;
+                            Task.LastExecutionError = exception;
+                            Task.LastExecutionDuration = duration;
+                            if (exception != null) { Task.ExecutionErrorsCount++; }
                         }
 
-                        TaskScheduler.Invoke(new Action(() =>
-                        {
-                            lock (this)
-                            {
-                                Task.FinishedOn = DateTime.Now;
-                                Task.ExecutionsFinishedCount++;
-                                Task.LastExecutionError = exception;
-                                Task.LastExecutionDuration = duration;
-                                if (exception != null) { Task.ExecutionErrorsCount++; }
-                            }
+                        if (TaskScheduler.FormIsClosed) { return; }
 
-                            if (TaskScheduler.FormIsClosed) { return; }
-
-                            object taskResult;
-                            if (executionContext != null) { taskResult = executionContext.Result; }
-                            TaskFinishedEventArgs e = new TaskFinishedEventArgs(Task, duration, exception, aborted, executionContext.Result, executionContext.ResultUsed);
-                            OnTaskFinished(e);
-                            Task.OnFinished(e);
-                        }), false);
-                    }
+                        TaskFinishedEventArgs e = new TaskFinishedEventArgs(Task, duration, exception, aborted, executionContext.Result, executionContext.ResultUsed);
+                        OnTaskFinished(e);
+                        Task.OnFinished(e);
+                    }, false);
                 }
             }
 
@@ -680,7 +673,7 @@ namespace Ixvelia.Tasks
 
         private void Task_PropertyChanged(object sender, TaskPropertyChangedEventArgs e)
         {
-            if (e.ShouldReschedule) { Invoke(new Action(ScheduleNext), false); }
+            if (e.ShouldReschedule) { Invoke(ScheduleNext, false); }
         }
 
         private void Form_FormClosed(object sender, FormClosedEventArgs e)
