@@ -187,8 +187,7 @@ namespace Ixvelia.Tasks
             }
             public void VirtualScheduleAuto(DateTime dateFrom)
             {
-                bool hasRun = !Task.HasRun;
-                TimeSpan timeSpan = hasRun ? Task.InitialDelay : Task.Interval;
+                TimeSpan timeSpan = Task.HasRun ? Task.Interval : Task.InitialDelay;
                 VirtualSchedule(dateFrom, timeSpan);
             }
 
