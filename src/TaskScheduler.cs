@@ -465,10 +465,10 @@ namespace Ixvelia.Tasks
             if (initialDelay) { items.Add("+ " + TaskScheduler.Utils.TimeSpanToString(InitialDelay)); }
             if (interval) { items.Add("* " + TaskScheduler.Utils.TimeSpanToString(Interval)); }
             if (preventOverlapPeriod) { items.Add("% " + TaskScheduler.Utils.TimeSpanToString(PreventOverlapPeriod)); }
-            string a = string.Join(" ", items.ToArray());
+            string timeSpans = string.Join(" ", items.ToArray());
 
             items.Clear();
-            items.Add(a);
+            items.Add(timeSpans);
             if (enabled) { items.Add(Enabled ? "enabled" : "disabled"); }
             return string.Join(", ", items.ToArray());
         }
